@@ -3,6 +3,22 @@ using System.Windows.Forms;
 
 namespace NetDisTray;
 
+internal static class Program
+{
+    /// <summary>
+    /// NetDisTray.exe [root] [serverUrl]: the web app's folder (default the current one) and its
+    /// URL, which ends in '/' since the pages and commands are appended to it.
+    /// </summary>
+    [STAThread]
+    private static void Main(string[] args)
+    {
+        Application.EnableVisualStyles();
+        Application.Run(new TrayApp(
+            args.Length > 0 ? args[0] : Environment.CurrentDirectory,
+            args.Length > 1 ? args[1] : "http://localhost:3000/"));
+    }
+}
+
 internal sealed class ThemePalette
 {
     public static ThemePalette Load(string root)
