@@ -122,14 +122,13 @@ internal sealed class AvailabilityControl : Control
 
         // Value text centered in the ring
         var valueText = online ? $"{value:0}" : "--";
-        var textBounds = new RectangleF(arcBounds.X, arcBounds.Y, arcBounds.Width, arcBounds.Height);
         using var textFormat = new StringFormat
         {
             Alignment = StringAlignment.Center,
             LineAlignment = StringAlignment.Center,
         };
         using var valueBrush = new SolidBrush(palette.MainLight);
-        graphics.DrawString(valueText, valueFont, valueBrush, textBounds, textFormat);
+        graphics.DrawString(valueText, valueFont, valueBrush, arcBounds, textFormat);
 
         // Title on the right
         var titleLeft = arcBounds.Right + 12f;
