@@ -91,7 +91,7 @@ internal sealed class ThemePalette
     /// Each key falls back on its own: a missing, blank, non-string or unparseable value yields
     /// that key's fallback while the other keys still load.
     /// </summary>
-    private static System.Drawing.Color ParseColor(System.Text.Json.JsonElement colors, string key, string fallback)
+    private static Color ParseColor(System.Text.Json.JsonElement colors, string key, string fallback)
     {
         try
         {
@@ -102,46 +102,46 @@ internal sealed class ThemePalette
                 var text = value.GetString();
                 if (!string.IsNullOrWhiteSpace(text))
                 {
-                    return System.Drawing.ColorTranslator.FromHtml(text.Trim());
+                    return ColorTranslator.FromHtml(text.Trim());
                 }
             }
         }
         catch
         { }
         // The fallback must itself be valid HTML colour text, since this call is outside the try.
-        return System.Drawing.ColorTranslator.FromHtml(fallback);
+        return ColorTranslator.FromHtml(fallback);
     }
 
     /// <summary>
     /// Same per-value fallback rule as the JSON overload, for settings supplied as strings.
     /// </summary>
-    private static System.Drawing.Color ParseColor(string value, string fallback)
+    private static Color ParseColor(string value, string fallback)
     {
         try
         {
             if (!string.IsNullOrWhiteSpace(value))
             {
-                return System.Drawing.ColorTranslator.FromHtml(value.Trim());
+                return ColorTranslator.FromHtml(value.Trim());
             }
         }
         catch
         { }
 
-        return System.Drawing.ColorTranslator.FromHtml(fallback);
+        return ColorTranslator.FromHtml(fallback);
     }
 
     /// <summary>
     /// These defaults match the fallbacks used in Load and FromTheme, so a palette built with no
     /// input and one built from empty input look the same.
     /// </summary>
-    public Color Main { get; init; } = System.Drawing.ColorTranslator.FromHtml("#202743");
-    public Color MainDark { get; init; } = System.Drawing.ColorTranslator.FromHtml("#141930");
-    public Color MainLight { get; init; } = System.Drawing.ColorTranslator.FromHtml("#f2f2f2");
-    public Color SecondaryUno { get; init; } = System.Drawing.ColorTranslator.FromHtml("#f40000");
-    public Color SecondaryDuo { get; init; } = System.Drawing.ColorTranslator.FromHtml("#f53d8d");
-    public Color SecondaryTri { get; init; } = System.Drawing.ColorTranslator.FromHtml("#6b0000");
-    public Color GlineMed { get; init; } = System.Drawing.ColorTranslator.FromHtml("#ffaa2b");
-    public Color GlineHigh { get; init; } = System.Drawing.ColorTranslator.FromHtml("#52c41a");
+    public Color Main { get; init; } = ColorTranslator.FromHtml("#202743");
+    public Color MainDark { get; init; } = ColorTranslator.FromHtml("#141930");
+    public Color MainLight { get; init; } = ColorTranslator.FromHtml("#f2f2f2");
+    public Color SecondaryUno { get; init; } = ColorTranslator.FromHtml("#f40000");
+    public Color SecondaryDuo { get; init; } = ColorTranslator.FromHtml("#f53d8d");
+    public Color SecondaryTri { get; init; } = ColorTranslator.FromHtml("#6b0000");
+    public Color GlineMed { get; init; } = ColorTranslator.FromHtml("#ffaa2b");
+    public Color GlineHigh { get; init; } = ColorTranslator.FromHtml("#52c41a");
     /// <summary>
     /// Empty signature marks a palette built without theme input; Load sets "default" instead.
     /// </summary>
@@ -207,7 +207,7 @@ internal static class IconFactory
     /// usable while the collection is alive.
     /// </summary>
     private static System.Drawing.Text.PrivateFontCollection? faFonts;
-    private static System.Drawing.FontFamily? faFamily;
+    private static FontFamily? faFamily;
     private static bool faLoaded;
 
     /// <summary>
